@@ -229,13 +229,13 @@ namespace PersistentBuffs
             {
                 if (!ShouldKeep(effect)) continue;
 
-                float remaining = effect.m_ttl;
+                float duration = effect.m_ttl;
                 float elapsed = TimeRef(effect);
                 // Each entry is "nameHash:m_ttl:m_time", with entries joined by ';'. Invariant
                 // culture keeps ',' decimals out of the data, and "R" lets the floats parse back
                 // to the same values.
                 saved.Add(effect.NameHash().ToString(CultureInfo.InvariantCulture)
-                    + ":" + remaining.ToString("R", CultureInfo.InvariantCulture)
+                    + ":" + duration.ToString("R", CultureInfo.InvariantCulture)
                     + ":" + elapsed.ToString("R", CultureInfo.InvariantCulture));
             }
 
