@@ -94,7 +94,9 @@ namespace PersistentBuffs
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void Initialize(string guid, string name, string version)
         {
-            ConfigSync configSync = new ConfigSync(guid)
+            // The field is typed as object so this class's layout does not name the ConfigSync
+            // type itself.
+            configSync = new ConfigSync(guid)
             {
                 DisplayName = name,
                 CurrentVersion = version,
@@ -102,10 +104,6 @@ namespace PersistentBuffs
                 ModRequired = false,
                 ModRequirementMode = ModRequirementMode.AllOptionalClientsCanJoin,
             };
-
-            // The field is typed as object so this class's layout does not name the ConfigSync
-            // type itself.
-            ConfigSyncCompat.configSync = configSync;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
