@@ -239,7 +239,7 @@ namespace PersistentBuffs
 
             if (saved.Count > 0)
             {
-                player.m_customData[CustomDataKey] = string.Join(";", saved.ToArray());
+                player.m_customData[CustomDataKey] = string.Join(";", saved);
                 if (PersistentBuffsPlugin.LogEvents.Value) PersistentBuffsPlugin.Log.LogInfo($"Saved {saved.Count} buff(s).");
             }
         }
